@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 namespace BluetoothReceiver
 {
+    public enum UiLanguage { Portuguese, Chinese }
+
     /// <summary>
     /// Interface bilingue (português por defeito).
     /// Textos {0},{1}... são valores do sistema (nomes/ficheiros) mantidos iguais.
@@ -47,6 +49,7 @@ namespace BluetoothReceiver
             ["radio.off"]        = ("Bluetooth do sistema: desligado", "系统蓝牙：已关闭"),
             ["radio.none"]       = ("Bluetooth do sistema: adaptador não encontrado", "系统蓝牙：未检测到适配器"),
             ["lang.label"]       = ("Idioma / 语言:", "语言 / Idioma:"),
+            ["lang.name"]        = ("Português", "中文"),
             ["grp.settings"]     = ("Definições de receção", "接收设置"),
             ["lbl.dir"]          = ("Pasta de destino:", "保存路径："),
             ["btn.browse"]       = ("Procurar…", "浏览…"),

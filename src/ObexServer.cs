@@ -22,6 +22,8 @@ public record ReceiveRecord(
     public string ReasonText => Reason is null ? "" : Localizer.Format(Reason, Detail);
 }
 
+public enum ReceiveStatus { Saved, Rejected, Failed }
+
 /// <summary>
 /// OBEX 对象推送 (OPP) 服务。通过 WinRT StreamSocketListener 监听蓝牙 RFCOMM，手动解析 OBEX 协议。
 /// </summary>
@@ -86,7 +88,7 @@ public sealed class ObexServer : IDisposable
 
             // 必须至少有服务在监听 ConnectionReceived 事件之后再开始广播，
             // 否则通告了服务但没有消费者，手机一连即被拒绝。
-            provider.StartAdvertising(listener, makeDiscoverable: true);
+            provider.StartAdvertising(listener, radioDiscoverable: true);
         }
         catch
         {
@@ -131,7 +133,7 @@ public sealed class ObexServer : IDisposable
         // equals its byte count.
         nameWriter.WriteByte(0x25); // 文本串（8 位长度）
         nameWriter.WriteByte((byte)"OBEX Object Push".Length);
-        nameWriter.UnicodeEncoding = UnicodeEncoding.Utf8;
+        nameWriter.UnicodeEncoding = Windows.Storage.Streams.UnicodeEncoding.Utf8;
         nameWriter.WriteString("OBEX Object Push");
         provider.SdpRawAttributes.Add(SdpServiceNameAttributeId, nameWriter.DetachBuffer());
 
@@ -309,7 +311,7 @@ public sealed class ObexServer : IDisposable
                 case HiLength:
                     // Length header value is 4 bytes big-endian; stays -1 when the client sends
                     // none, and that -1 is passed on as the total in Progress.
-                    s.Length = ((long)data[0]) << 24 | ((long)data[1]) << 16 | ((long)data[2]) << 8 | data[3];
+                    s.Length = ((long)data.Array![data.Offset]) << 24 | ((long)data.Array[data.Offset + 1]) << 16 | ((long)data.Array[data.Offset + 2]) << 8 | data.Array[data.Offset + 3];
                     break;
                 case HiBody:
                 case HiEndOfBody:
