@@ -20,6 +20,7 @@ public sealed class MainForm : Form
     // Windows keeps at most 248 bytes of a Bluetooth local name.
     private const int MaxNameBytes = 248;
     private static readonly string[] ImageExtensions = [".jpg", ".jpeg", ".png", ".bmp", ".gif", ".webp", ".heic", ".heif", ".tif", ".tiff"];
+    private static readonly string ExePath = typeof(MainForm).Assembly.Location;
     private static readonly string[] Columns = ["col.time", "col.device", "col.file", "col.size", "col.status"];
 
     private readonly ObexServer _server = new();
@@ -388,7 +389,7 @@ public sealed class MainForm : Form
         try
         {
             using var key = Registry.CurrentUser.CreateSubKey(RunKey);
-            if (enable) key.SetValue(RunValue, $"\"{Application.ExecutablePath}\" --autorun");
+            if (enable) key.SetValue(RunValue, $"\"{ExePath}\" --autorun");
             else key.DeleteValue(RunValue, false);
             AppendLog(T(enable ? "log.autorun.on" : "log.autorun.off"));
         }
@@ -404,10 +405,9 @@ public sealed class MainForm : Form
     {
         try
         {
-            var exe = Application.ExecutablePath;
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                Path.GetFileNameWithoutExtension(exe) + ".url");
-            File.WriteAllLines(path, ["[InternetShortcut]", "URL=" + new Uri(exe).AbsoluteUri, "IconFile=" + exe, "IconIndex=0"]);
+                Path.GetFileNameWithoutExtension(ExePath) + ".url");
+            File.WriteAllLines(path, ["[InternetShortcut]", "URL=" + new Uri(ExePath).AbsoluteUri, "IconFile=" + ExePath, "IconIndex=0"]);
             AppendLog(Localizer.Format("log.shortcut", path));
             Message(Localizer.Format("msg.shortcut.ok", path), "msg.info", MessageBoxIcon.Information);
         }
@@ -434,7 +434,7 @@ public sealed class MainForm : Form
         int code;
         try
         {
-            var start = new ProcessStartInfo(Application.ExecutablePath,
+            var start = new ProcessStartInfo(ExePath,
                 $"--set-bt-name \"{BluetoothNameHelper.InstanceId(_adapter!.DeviceId)}\" \"{name}\"") { Verb = "runas", UseShellExecute = true };
             using var process = Process.Start(start)!;
             await Task.Run(process.WaitForExit);

@@ -18,9 +18,11 @@ namespace Windows.Devices.Radios
 
     public sealed class Radio
     {
-        private static readonly string Setting = Environment.GetEnvironmentVariable("BT_STANDIN_RADIO") ?? "on";
+        private static readonly Radio Instance = new() { State = Setting == "off" ? RadioState.Off : RadioState.On };
 
-        internal static readonly Radio? Default = Setting == "none" ? null : new Radio { State = Setting == "off" ? RadioState.Off : RadioState.On };
+        private static string Setting => Environment.GetEnvironmentVariable("BT_STANDIN_RADIO") ?? "on";
+
+        internal static Radio? Default => Setting == "none" ? null : Instance;
 
         public RadioState State { get; private set; }
 
