@@ -95,9 +95,7 @@ namespace Windows.Devices.Enumeration
 {
     public sealed class DeviceInformation
     {
-        private DeviceInformation(string id, string name) { Id = id; Name = name; }
-
-        public string Id { get; }
+        private DeviceInformation(string name) => Name = name;
 
         public string Name { get; }
 
@@ -108,7 +106,7 @@ namespace Windows.Devices.Enumeration
             var instanceId = string.Join(@"\", deviceId.Substring(4).Split('#').Take(3));
             using var key = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Enum\{instanceId}\Device Parameters");
             var name = key?.GetValue("Local Name") is byte[] bytes ? Encoding.UTF8.GetString(bytes).TrimEnd('\0') : Environment.MachineName;
-            return AsyncTask.From(new DeviceInformation(deviceId, name));
+            return AsyncTask.From(new DeviceInformation(name));
         }
     }
 }

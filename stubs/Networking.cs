@@ -17,7 +17,7 @@ namespace Windows.Networking
 
 namespace Windows.Networking.Sockets
 {
-    public enum SocketProtectionLevel { PlainSocket = 0, BluetoothEncryptionAllowNullAuthentication = 3 }
+    public enum SocketProtectionLevel { BluetoothEncryptionAllowNullAuthentication = 3 }
 
     public sealed class StreamSocketInformation(HostName remoteHostName)
     {
@@ -108,7 +108,7 @@ namespace Windows.Storage.Streams
         public uint Length => (uint)bytes.Length;
     }
 
-    public sealed class DataWriter : IDisposable
+    public sealed class DataWriter
     {
         private readonly MemoryStream _data = new();
 
@@ -135,8 +135,6 @@ namespace Windows.Storage.Streams
             _data.SetLength(0);
             return buffer;
         }
-
-        public void Dispose() => _data.Dispose();
     }
 }
 
