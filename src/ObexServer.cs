@@ -72,8 +72,7 @@ public sealed class ObexServer : IDisposable
         if (_provider is not null) return;
         _stopping = false;
 
-        var createResult = await RfcommServiceProvider.CreateAsync(RfcommServiceId.ObexObjectPush);
-        var provider = createResult;
+        var provider = await RfcommServiceProvider.CreateAsync(RfcommServiceId.ObexObjectPush);
 
         var listener = new StreamSocketListener();
         listener.ConnectionReceived += OnConnectionReceived;
