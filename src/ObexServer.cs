@@ -239,7 +239,7 @@ public sealed class ObexServer : IDisposable
                         // Connect reply: OBEX version 0x10, flags 0, max packet 0xFFFF; clients
                         // may then send packets up to 65535 bytes, which ReadPacket can always
                         // hold.
-                        Send(output, [RspOk, 0x00, 0x07, 0x10, 0x00, 0xFF, 0xFF]);
+                        Send(output, [RspOk, 0x00, 0x07, 0x10, 0x00, MaxPacket >> 8, MaxPacket & 0xFF]);
                         break;
                     case OpPut:
                     case OpPutFinal:
